@@ -118,7 +118,7 @@ namespace FenveVex
 					{
 						StatusText.Value = StatusText.Value + " エラーが発生しました";
 						IsComplete.Value = true;
-						_log.WriteLine("Uninstall Error");
+						_log.WriteLine("Setup Error");
 						return;
 					}
 				});
