@@ -24,7 +24,6 @@ namespace FenveVex.Tests
 			{
 				ServiceURL = Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3"),
 				ForcePathStyle = true,
-				RequestChecksumCalculation = RequestChecksumCalculation.WHEN_REQUIRED,
 			};
 			using (AmazonS3Client client = new AmazonS3Client(new AnonymousAWSCredentials(), config))
 			{
