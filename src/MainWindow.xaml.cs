@@ -197,9 +197,8 @@ namespace FenveVex
 		private bool DownloadFile()
 		{
 			StatusText.Value = "ダウンロード中…";
-			string s3folder = "install/";
 
-			List<string> paths = _s3Network.getS3List(s3folder);
+			List<string> paths = _s3Network.getS3List(s3Folder);
 
 			DownloadBarMaximumValue.Value = paths.Count;
 
@@ -207,7 +206,7 @@ namespace FenveVex
 			foreach (string path in paths)
 			{
 				cnt++;
-				string outPath = Path.Combine (_tempFolderPath, path.Replace (s3folder, "BelrorixApp/"));
+				string outPath = Path.Combine (_tempFolderPath, path.Replace (s3Folder, "BelrorixApp/"));
 
 				_s3Network.downloadBucket(path, outPath);
 
@@ -242,8 +241,7 @@ namespace FenveVex
 				}
 			}
 
-			string s3folder = "install/";
-			List<string> s3_paths = _s3Network.getS3List(s3folder);
+			List<string> s3_paths = _s3Network.getS3List(s3Folder);
 			bool match = false;
 			foreach (var s3_path in s3_paths)
 			{
