@@ -231,13 +231,12 @@ namespace FenveVex
 
 			foreach (var di_path in di_paths)
 			{
-				string install_dir2 = _installPath + "\\";
-				string path1 = di_path.Replace(install_dir2, "");
-				path1 = path1.Replace(@"\", "/");
+				string relative_path = di_path.Replace(_installPath + "\\", "");
+				relative_path = relative_path.Replace(@"\", "/");
 				//ローカルデータベースファイルほかは除外
-				if (path1 != "BelrorixDB.db")
+				if (relative_path != "BelrorixDB.db")
 				{
-					downloaded_paths.Add(path1);
+					downloaded_paths.Add(relative_path);
 				}
 			}
 
@@ -245,11 +244,11 @@ namespace FenveVex
 			bool match = false;
 			foreach (var s3_path in s3_paths)
 			{
-				string path2 = s3_path.Replace(s3Folder, "");
-				if (path2 == string.Empty) continue;
+				string s3_relative_path = s3_path.Replace(s3Folder, "");
+				if (s3_relative_path == string.Empty) continue;
 				foreach (var downloaded_path in downloaded_paths)
 				{
-					if (path2 == downloaded_path)
+					if (s3_relative_path == downloaded_path)
 					{
 						match = true;
 						break;
@@ -261,7 +260,7 @@ namespace FenveVex
 					continue;
 				}
 				string exe_folder = System.IO.Directory.GetCurrentDirectory();
-				_log.WriteLine("[" + path2 + "] ダウンロードに失敗.");
+				_log.WriteLine("[" + s3_relative_path + "] ダウンロードに失敗.");
 				MessageBox.Show("セットアップ中にエラーが発生しました。\n BelrorixAppに必要なファイルがファイヤーウォール等によって正常にダウンロードされていない可能性があります。貴社情報システム部門までご確認ください。ダウンロードに失敗したファイルについては [" + exe_folder + @"\FenveVex.log] に出力されています。","セットアップエラー");
 				StatusText.Value = "セットアップエラー";
 				return false;
