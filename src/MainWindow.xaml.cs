@@ -449,8 +449,7 @@ namespace FenveVex
 			if (!TrueTo.HasValue) throw new System.InvalidOperationException("TrueToにVisibilityが設定されていません");
 			if (!FalseTo.HasValue) throw new System.InvalidOperationException("FalseToにVisibilityが設定されていません");
 			if (!(value is bool)) return System.Windows.DependencyProperty.UnsetValue;
-			bool flag = (bool)value;
-			return flag ? TrueTo : FalseTo;
+			return (bool)value ? TrueTo : FalseTo;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
